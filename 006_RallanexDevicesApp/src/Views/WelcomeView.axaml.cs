@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Rallanex.Devices.App.Views;
+
+/// <summary>O que se vê antes de haver posto.</summary>
+public partial class WelcomeView : UserControl
+{
+    /// <summary>
+    /// No logic here; the button binds EnterCodeCommand on WelcomeViewModel.
+    /// </summary>
+    public WelcomeView() => InitializeComponent();
+}
