@@ -45,8 +45,8 @@ public sealed class AgentRuntime
     public AgentCapabilities Capabilities() => new(
         TillRoll: !string.IsNullOrEmpty(Profile.TillRollPrinter),
         // Till rolls are always reported as 80 mm wide.
-        TillRollWidthMm: 80,
-        CashDrawer: !string.IsNullOrEmpty(Profile.TillRollPrinter) && Profile.DrawerOpensByTillRollPrinter,
+        TillRollWidthMillimetres: 80,
+        Drawer: !string.IsNullOrEmpty(Profile.TillRollPrinter) && Profile.DrawerOpensByTillRollPrinter,
         A4: !string.IsNullOrEmpty(Profile.A4Printer),
         Scale: !string.IsNullOrEmpty(Profile.ScalePort),
         CustomerDisplay: !string.IsNullOrEmpty(Profile.DisplayPort));
@@ -70,7 +70,7 @@ public sealed class AgentRuntime
 
         var job = new PrintJob(
             PrinterName: printerName!,
-            Function: tillRoll ? DeviceFunction.TillRollPrinter : DeviceFunction.A4Printer,
+            Function: tillRoll ? DeviceFunction.TillRoll : DeviceFunction.A4,
             Format: PrintFormat.Pdf,
             Content: content,
             Copies: Math.Clamp(copies, 1, 10),

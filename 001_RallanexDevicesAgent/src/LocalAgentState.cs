@@ -34,7 +34,7 @@ public sealed class LocalAgentState : IAgentState, IDisposable
                 DateTime.Now,
                 ActivitySource.Application,
                 $"arranque · versão {Version} · {SystemDescription}",
-                isError: false));
+                IsError: false));
 
         // Starts with no devices discovered, so the page has cards before the first refresh.
         // Compose then sees a null snapshot and takes pairing and station from the profile.
@@ -220,7 +220,7 @@ public sealed class LocalAgentState : IAgentState, IDisposable
             return;
         }
 
-        if (function == DeviceFunction.Printing)
+        if (function == DeviceFunction.TillRoll)
         {
             profile.TillRollPrinter = printerName;
             profile.DrawerOpensByTillRollPrinter = drawerOpensByTillRoll;
@@ -234,8 +234,8 @@ public sealed class LocalAgentState : IAgentState, IDisposable
         Record(
             ActivitySource.Printer,
             printerName is null
-                ? $"{(function == DeviceFunction.Printing ? "talões" : "documentos A4")} sem impressora"
-                : $"{(function == DeviceFunction.Printing ? "talões" : "documentos A4")} → {printerName}",
+                ? $"{(function == DeviceFunction.TillRoll ? "talões" : "documentos A4")} sem impressora"
+                : $"{(function == DeviceFunction.TillRoll ? "talões" : "documentos A4")} → {printerName}",
             isError: false);
 
         // The refresh is not given a token, so it runs to completion and rebuilds the cards from
@@ -355,10 +355,10 @@ public sealed class LocalAgentState : IAgentState, IDisposable
             pairing,
             station,
             [
-                PrinterCard(DeviceFunction.Printing, tillRoll, "Térmica de talões", profile?.TillRollPrinter),
-                PrinterCard(DeviceFunction.DocumentPrinting, a4, "Impressora A4", profile?.A4Printer),
-                SerialCard(DeviceFunction.Display, serialPorts, "Visor de duas linhas", profile?.DisplayPort),
-                SerialCard(DeviceFunction.WeighScale, serialPorts, "Balança", profile?.ScalePort, profile?.ScaleBrand),
+                PrinterCard(DeviceFunction.TillRoll, tillRoll, "Térmica de talões", profile?.TillRollPrinter),
+                PrinterCard(DeviceFunction.A4, a4, "Impressora A4", profile?.A4Printer),
+                SerialCard(DeviceFunction.CustomerDisplay, serialPorts, "Visor de duas linhas", profile?.DisplayPort),
+                SerialCard(DeviceFunction.Scale, serialPorts, "Balança", profile?.ScalePort, profile?.ScaleBrand),
             ],
             Snapshot(),
             Version)

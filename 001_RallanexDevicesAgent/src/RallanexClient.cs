@@ -102,7 +102,7 @@ public sealed class RallanexClient : IDisposable
             var reply = await response.Content.ReadFromJsonAsync<HeartbeatReply>(WireJson.Default.HeartbeatReply, cancellationToken);
             // A missing or null reply counts as Unpaired, not Unreachable: the service answered
             // with a success status, so only Paired set to true keeps the device paired.
-            return reply?.Paired == true ? HeartbeatOutcome.Paired : HeartbeatOutcome.Unpaired;
+            return reply?.Paired == true ? HeartbeatOutcome.Alive : HeartbeatOutcome.NoLongerPaired;
         }
         // Same shape as ClaimAsync: HttpClient.Timeout cancels the request.
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)

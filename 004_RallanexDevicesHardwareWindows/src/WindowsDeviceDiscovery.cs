@@ -90,7 +90,7 @@ public sealed class WindowsDeviceDiscovery : IDeviceDiscovery
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .OrderBy(static port => port, StringComparer.OrdinalIgnoreCase)
                     // Nome nativo, sem descrição.
-                    .Select(static port => new DiscoveredSerialPort(port))
+                    .Select(static port => new DiscoveredSerialPort(port, null))
             ];
             return ports;
         }, cancellationToken);
