@@ -189,13 +189,13 @@ public class App : Avalonia.Application
             // heartbeat still start, so the machine keeps reporting without the local listener.
             listener = new(runtime);
             await listener.StartAsync();
-            local.Record(ActivitySource.Agent,
+            local.Record(ActivitySource.Application,
                 $"à escuta em {AgentProtocol.BaseAddress}");
         }
         catch (Exception error)
         {
             // Sem a porta o agente não ouve pedidos locais; fica o registo.
-            local.Record(ActivitySource.Agent,
+            local.Record(ActivitySource.Application,
                 $"a porta 47811 não abriu · {error.GetType().Name}",
                 isError: true);
         }
@@ -225,9 +225,9 @@ public class App : Avalonia.Application
                     runtime.AgentVersion, RuntimeInformation.OSDescription, agentLifetime.Token);
                 // Only an explicit revocation unpairs the machine. Any other outcome leaves the
                 // pairing as it is and tries again after HeartbeatInterval.
-                if (outcome == HeartbeatOutcome.Revoked)
+                if (outcome == HeartbeatOutcome.NoLongerPaired)
                 {
-                    local?.Record(ActivitySource.Server,
+                    local?.Record(ActivitySource.Rallanex,
                         "o Garnelia desligou esta máquina do terminal", isError: true);
                     local?.Unpair();
                 }
@@ -258,7 +258,7 @@ public class App : Avalonia.Application
             // starts record nothing.
             bool enabled = WindowsIntegration.EnableAutostart();
             local?.Record(
-                ActivitySource.Agent,
+                ActivitySource.Application,
                 enabled
                     ? "passa a arrancar com a sessão"
                     : "não se conseguiu pôr a arrancar com a sessão",
@@ -277,7 +277,7 @@ public class App : Avalonia.Application
         if (feed is null)
         {
             // Sem canal configurado a máquina não se actualiza por este caminho.
-            local?.Record(ActivitySource.Agent, "sem canal de actualizações configurado");
+            local?.Record(ActivitySource.Application, "sem canal de actualizações configurado");
             return;
         }
 
@@ -290,7 +290,7 @@ public class App : Avalonia.Application
         if (!manager.IsInstalled)
         {
             // Fora de uma instalação do Velopack não há actualização por este caminho.
-            local?.Record(ActivitySource.Agent,
+            local?.Record(ActivitySource.Application,
                 "instalado pelo pacote do sistema · a versão nova entra instalando o pacote seguinte");
             return;
         }
@@ -304,19 +304,19 @@ public class App : Avalonia.Application
                 UpdateInfo? update = await manager.CheckForUpdatesAsync();
                 if (update is not null)
                 {
-                    local?.Record(ActivitySource.Agent,
+                    local?.Record(ActivitySource.Application,
                         $"versão {update.TargetFullRelease.Version} a descarregar");
                     // Downloading only stages the release. It is applied the next time the program
                     // starts, as the second record says.
                     await manager.DownloadUpdatesAsync(update);
-                    local?.Record(ActivitySource.Agent,
+                    local?.Record(ActivitySource.Application,
                         $"versão {update.TargetFullRelease.Version} pronta · entra no próximo arranque");
                 }
             }
             catch (Exception error)
             {
                 // Guarda-se para as linhas aparecerem no registo do programa.
-                local?.Record(ActivitySource.Agent,
+                local?.Record(ActivitySource.Application,
                     $"não se chegou ao canal de actualizações · {error.GetType().Name}");
             }
 

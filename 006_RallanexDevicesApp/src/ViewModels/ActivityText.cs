@@ -13,10 +13,10 @@ public static class ActivityText
     public static IValueConverter SourceName { get; } = new FuncValueConverter<ActivitySource, string>(source =>
         source switch
         {
-            ActivitySource.Estacao => "aplicação",
-            ActivitySource.Servico => "rallanex",
-            ActivitySource.Impressao => "impressora",
-            ActivitySource.Visor => "visor",
+            ActivitySource.Application => "aplicação",
+            ActivitySource.Rallanex => "rallanex",
+            ActivitySource.Printer => "impressora",
+            ActivitySource.Display => "visor",
             _ => "balança",
         });
 }

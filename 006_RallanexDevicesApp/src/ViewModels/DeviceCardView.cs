@@ -20,9 +20,9 @@ public sealed class DeviceCardView
     /// </summary>
     public string Title => Card.Function switch
     {
-        DeviceFunction.ReceiptPrinter => "Talão · 80 mm",
-        DeviceFunction.DocumentPrinter => "Documentos · A4",
-        DeviceFunction.Display => "Visor",
+        DeviceFunction.TillRoll => "Talão · 80 mm",
+        DeviceFunction.A4 => "Documentos · A4",
+        DeviceFunction.CustomerDisplay => "Visor",
         _ => "Balança",
     };
 
@@ -31,7 +31,7 @@ public sealed class DeviceCardView
     /// </summary>
     public string Caption => Card.Function switch
     {
-        DeviceFunction.Display => "Virado para o cliente",
+        DeviceFunction.CustomerDisplay => "Virado para o cliente",
         DeviceFunction.Scale => "Venda a granel",
         _ => string.Empty,
     };
@@ -47,25 +47,25 @@ public sealed class DeviceCardView
 
     public string DiscoveryTitle => Card.Function switch
     {
-        DeviceFunction.ReceiptPrinter => "Talões",
-        DeviceFunction.DocumentPrinter => "Documentos A4",
-        DeviceFunction.Display => "Visor",
+        DeviceFunction.TillRoll => "Talões",
+        DeviceFunction.A4 => "Documentos A4",
+        DeviceFunction.CustomerDisplay => "Visor",
         _ => "Balança",
     };
 
     /// <summary>O reconhecimento do cartão, concordando com o género do aparelho ("o visor", "a balança").</summary>
     public string DiscoveryVerdict => Card.Status switch
     {
-        DeviceStatus.PorAtribuir => "Por atribuir",
-        DeviceStatus.PorIdentificar => "Por identificar",
-        _ => Card.Function == DeviceFunction.Display ? "Reconhecido" : "Reconhecida",
+        DeviceStatus.Unassigned => "Por atribuir",
+        DeviceStatus.Unidentified => "Por identificar",
+        _ => Card.Function == DeviceFunction.CustomerDisplay ? "Reconhecido" : "Reconhecida",
     };
 
     /// <summary>O convite do botão sob o reconhecimento.</summary>
     public string DiscoveryAction => Card.Status switch
     {
-        DeviceStatus.PorAtribuir => "atribuir",
-        DeviceStatus.PorIdentificar => "escolher",
+        DeviceStatus.Unassigned => "atribuir",
+        DeviceStatus.Unidentified => "escolher",
         _ => "mudar",
     };
 
@@ -80,26 +80,26 @@ public sealed class DeviceCardView
     /// <summary>O código da falha com o seu motivo.</summary>
     public string ErrorLine => Card.ErrorCode is { } code ? $"{code} · {Reason(code)}" : string.Empty;
 
-    public bool IsFaulted => Card.Status == DeviceStatus.Avaria;
+    public bool IsFaulted => Card.Status == DeviceStatus.Faulted;
 
     /// <summary>
     /// True for exactly the two statuses where DiscoveryAction offers "atribuir" or "escolher"
     /// instead of "mudar".
     /// </summary>
-    public bool NeedsChoice => Card.Status is DeviceStatus.PorIdentificar or DeviceStatus.PorAtribuir;
+    public bool NeedsChoice => Card.Status is DeviceStatus.Unidentified or DeviceStatus.Unassigned;
 
     /// <summary>O texto do estado do cartão.</summary>
     public string StatusText => Card.Status switch
     {
-        DeviceStatus.Activo => "A funcionar",
-        DeviceStatus.EmRepouso => "Em repouso",
-        DeviceStatus.PorAtribuir => "Por atribuir",
-        DeviceStatus.PorIdentificar => "Por identificar",
+        DeviceStatus.Working => "A funcionar",
+        DeviceStatus.Idle => "Em repouso",
+        DeviceStatus.Unassigned => "Por atribuir",
+        DeviceStatus.Unidentified => "Por identificar",
         _ => FaultText,
     };
 
     /// <summary>
-    /// Used for Avaria and for any status not named above. Codes from both naming schemes share one
+    /// Used for Faulted and for any status not named above. Codes from both naming schemes share one
     /// text, and a null or unlisted code reads "Com problema".
     /// </summary>
     private string FaultText => Card.ErrorCode switch

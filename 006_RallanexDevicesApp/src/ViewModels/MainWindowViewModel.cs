@@ -18,6 +18,7 @@ using Rallanex.Devices.Hardware;
 using Rallanex.Devices.Hardware.Serial;
 using Rallanex.Devices.Protocol;
 using Avalonia.Threading;
+using ActivitySource = Rallanex.Devices.Agent.ActivitySource;
 
 namespace Rallanex.Devices.App.ViewModels;
 
@@ -72,9 +73,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     public AppPage CurrentPage => RequestedPage ?? Snapshot.Pairing.Stage switch
     {
-        PairingStage.Welcome => AppPage.Welcome,
-        PairingStage.AwaitingCode => AppPage.PairingCode,
-        PairingStage.Discovering => AppPage.Discovery,
+        PairingStage.Unpaired => AppPage.Welcome,
+        PairingStage.AwaitingServer => AppPage.PairingCode,
+        PairingStage.ConfirmingDiscovery => AppPage.Discovery,
         PairingStage.Failed => AppPage.PairingFailure,
         _ => AppPage.Main,
     };
@@ -89,8 +90,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public bool IsScaleSettingsPage => CurrentPage == AppPage.ScaleSettings;
 
     // uma card por função — uma que o agente não conheça fica sem card
-    public DeviceCardView? TillRollCard => CardFor(DeviceFunction.TillRollPrinter);
-    public DeviceCardView? DocumentCard => CardFor(DeviceFunction.DocumentPrinter);
+    public DeviceCardView? TillRollCard => CardFor(DeviceFunction.TillRoll);
+    public DeviceCardView? DocumentCard => CardFor(DeviceFunction.A4);
     public DeviceCardView? DisplayCard => CardFor(DeviceFunction.CustomerDisplay);
     public DeviceCardView? ScaleCard => CardFor(DeviceFunction.Scale);
 
@@ -226,6 +227,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private string pairingCode = string.Empty;
 
+    /// <summary>O código só segue para o servidor com os seis dígitos escritos.</summary>
+    public bool IsPairingCodeComplete => PairingCode.Length == 6 && PairingCode.All(char.IsAsciiDigit);
+
     [ObservableProperty]
     private AgentSnapshot snapshot;
 
@@ -260,7 +264,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         : $"Há um aparelho em {SelectedSerialPort} que responde, mas não sabemos em que linguagem. Diga-nos a marca e passamos a ler o peso.";
 
     // depois de «Emparelhar», até o servidor responder
-    public bool IsAwaitingServer => Snapshot.Pairing.Stage == PairingStage.AwaitingCode;
+    public bool IsAwaitingServer => Snapshot.Pairing.Stage == PairingStage.AwaitingServer;
 
     public string PairingCodeTitle => IsAwaitingServer
         ? "O código está a ser confirmado"
@@ -394,7 +398,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // The saved path goes into the on-screen log. The next Apply rebuilds that log from the
         // agent.
-        Record(ActivitySource.Agent, "registo gravado em " + file);
+        Record(ActivitySource.Application, "registo gravado em " + file);
     }
 
     // a linha de cada ligação, igual à do ecrã
@@ -418,7 +422,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         // The match is by printer name. A name assigned earlier that is no longer among the
         // discovered printers falls back to «nenhuma».
-        var assigned = Snapshot.Device(IsTillRollFunctionSelected ? DeviceFunction.TillRollPrinter : DeviceFunction.DocumentPrinter)?.DeviceName;
+        var assigned = Snapshot.Device(IsTillRollFunctionSelected ? DeviceFunction.TillRoll : DeviceFunction.A4)?.DeviceName;
 
         SelectedPrinter = assigned is null
             ? PrinterChoice.None
@@ -457,8 +461,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             // Every function other than the two printers, the customer display included, opens the
             // serial settings page.
-            case DeviceFunction.TillRollPrinter or DeviceFunction.DocumentPrinter:
-                IsTillRollFunctionSelected = function == DeviceFunction.TillRollPrinter;
+            case DeviceFunction.TillRoll or DeviceFunction.A4:
+                IsTillRollFunctionSelected = function == DeviceFunction.TillRoll;
                 ShowPrinterSettings();
                 break;
             default:
@@ -488,7 +492,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (local is not null)
         {
             await local.AssignPrinterAsync(
-                IsTillRollFunctionSelected ? DeviceFunction.TillRollPrinter : DeviceFunction.DocumentPrinter,
+                IsTillRollFunctionSelected ? DeviceFunction.TillRoll : DeviceFunction.A4,
                 SelectedPrinter?.Printer?.Name,
                 DrawerOpensByTillRollPrinter);
         }
@@ -557,7 +561,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         catch (Exception e)
         {
-            Record(ActivitySource.Agent, "não se conseguiu abrir as impressoras do Windows · " + e.GetType().Name, true);
+            Record(ActivitySource.Application, "não se conseguiu abrir as impressoras do Windows · " + e.GetType().Name, true);
         }
     }
 
@@ -627,7 +631,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         if (Runtime is null)
         {
-            Record(ActivitySource.Print, kind + " pedido antes de o agente arrancar", true);
+            Record(ActivitySource.Printer, kind + " pedido antes de o agente arrancar", true);
             return;
         }
 
@@ -637,7 +641,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         if (string.IsNullOrEmpty(printer))
         {
-            Record(ActivitySource.Print, kind + " pedido sem impressora atribuída · PRINTER_NOT_FOUND", true);
+            Record(ActivitySource.Printer, kind + " pedido sem impressora atribuída · PRINTER_NOT_FOUND", true);
             return;
         }
 
@@ -661,7 +665,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         if (!response.Ok)
         {
-            Record(ActivitySource.CustomerDisplay, "visor recusado · " + response.Error, true);
+            Record(ActivitySource.Display, "visor recusado · " + response.Error, true);
         }
     }
 
@@ -689,7 +693,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // a página que o pedido do dono mostrou sai sozinha quando o
         // estado já não está no emparelhamento
         var wants = RequestedPage is AppPage.Welcome or AppPage.PairingCode
-            && next.Pairing.Stage is not (PairingStage.Welcome or PairingStage.AwaitingCode);
+            && next.Pairing.Stage is not (PairingStage.Unpaired or PairingStage.AwaitingServer);
 
         if (wants)
         {

@@ -7,7 +7,7 @@ public partial class PrinterSettingsView : UserControl
 {
     public PrinterSettingsView()
     {
-        // Loads the markup, whose bindings expect a PrinterSettingsViewModel as DataContext.
+        // Loads the markup, whose bindings expect a MainWindowViewModel as DataContext.
         InitializeComponent();
     }
 }

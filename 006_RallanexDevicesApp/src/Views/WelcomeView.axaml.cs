@@ -6,7 +6,7 @@ namespace Rallanex.Devices.App.Views;
 public partial class WelcomeView : UserControl
 {
     /// <summary>
-    /// No logic here; the button binds EnterCodeCommand on WelcomeViewModel.
+    /// No logic here; the button binds StartPairingCommand on MainWindowViewModel.
     /// </summary>
     public WelcomeView() => InitializeComponent();
 }
