@@ -3,9 +3,11 @@
 Lê os pedidos de SerialScale na entrada e responde na saída com o peso que o ficheiro
 $SCALE_WEIGHT_FILE tem nesse momento ("1.234", ou "1.234 oscila" para um peso ainda instável).
 Sem ficheiro ou vazio, a balança não responde. Pedidos: "SI" (MT-SICS: Kern, Mettler Toledo),
-ENQ (Dibal, Epelsa) e "W" (outra marca).
+ENQ (Dibal, Epelsa) e "W" (outra marca). Entre pedidos, como as balanças de saída contínua, manda
+o peso uma vez por segundo na forma de "W" (é o que "Ouvir a balança" ouve).
 """
 import os
+import select
 import sys
 
 ENQ = 0x05
@@ -34,7 +36,13 @@ def answer(request):
 
 
 line = b""
-while chunk := os.read(0, 256):
+while True:
+    if not select.select([0], [], [], 1.0)[0]:
+        os.write(1, answer("W"))
+        continue
+    chunk = os.read(0, 256)
+    if not chunk:
+        break
     for value in chunk:
         if value == ENQ:
             reply = answer("ENQ")

@@ -2,7 +2,7 @@
 # Stand-in da balança e do visor de cliente nas portas série (o que SerialScale e
 # SerialCustomerDisplay abrem), em pseudo-terminais feitos com socat:
 #   $SERIAL_STUB_DIR/scale   - a balança: scale.py responde a cada pedido de peso com o peso
-#                              que está em $SCALE_WEIGHT_FILE nesse momento;
+#                              que está em $SCALE_WEIGHT_FILE nesse momento, e manda-o sozinha a cada segundo;
 #   $SERIAL_STUB_DIR/display - o visor: tudo o que chega acrescenta-se a $DISPLAY_OUTPUT_FILE.
 # Uso: start.sh [peso inicial em kg]; fica a correr até ser terminado.
 set -euo pipefail
