@@ -206,7 +206,7 @@ public sealed class LocalAgentState : IAgentState, IDisposable
     public string? DisplayProtocol => profile?.DisplayProtocol;
 
     /// <summary>
-    /// Printing sets the till-roll printer and the drawer flag. Any other function writes the A4
+    /// TillRoll sets the till-roll printer and the drawer flag. Any other function writes the A4
     /// printer, and the drawer flag is ignored. A null name clears the assignment.
     /// </summary>
     public async Task AssignPrinterAsync(

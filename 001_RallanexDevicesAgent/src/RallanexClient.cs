@@ -100,7 +100,7 @@ public sealed class RallanexClient : IDisposable
             }
 
             var reply = await response.Content.ReadFromJsonAsync<HeartbeatReply>(WireJson.Default.HeartbeatReply, cancellationToken);
-            // A missing or null reply counts as Unpaired, not Unreachable: the service answered
+            // A missing or null reply counts as NoLongerPaired, not Unreachable: the service answered
             // with a success status, so only Paired set to true keeps the device paired.
             return reply?.Paired == true ? HeartbeatOutcome.Alive : HeartbeatOutcome.NoLongerPaired;
         }
