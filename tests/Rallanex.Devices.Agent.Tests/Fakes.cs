@@ -65,8 +65,11 @@ sealed class FakeRallanex : IDisposable
 
     public FakeRallanex()
     {
-        var port = Random.Shared.Next(20000, 40000);
-        Address = $"http://127.0.0.1:{port}/";
+        // Uma porta livre, pedida ao sistema: um número ao acaso podia estar ocupado.
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
         http.Prefixes.Add(Address);
         http.Start();
         _ = Task.Run(async () =>
