@@ -1,8 +1,10 @@
 #!/usr/bin/env bash
-# Arranca o programa com todos os substitutos de stubs/: o spooler do Windows (winspool), o servidor
-# Rallanex (rallanex) e a balança e o visor nas portas série (serial). Sem ecrã, corre em xvfb-run.
+# Arranca o programa com todos os substitutos de stubs/: o spooler do Windows (winspool) e as suas filas
+# de documentos (cups), o servidor Rallanex (rallanex) e a balança e o visor nas portas série (serial).
+# Sem ecrã, corre em xvfb-run.
 # Os argumentos passam ao programa (--page activity, --pair 123456, ...).
-# RUN_DIR guarda o perfil, as impressoras, o spool e as portas; RALLANEX_PORT é a porta do servidor.
+# RUN_DIR guarda o perfil, as impressoras, o spool, os documentos impressos e as portas; RALLANEX_PORT é
+# a porta do servidor.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=${RUN_DIR:-/tmp/pilar-run}
@@ -12,11 +14,13 @@ mkdir -p "$run/spool"
 export XDG_CONFIG_HOME=$run/config
 export LD_LIBRARY_PATH=$root/stubs/winspool/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 export WINSPOOL_PRINTERS=$run/impressoras.txt WINSPOOL_SPOOL=$run/spool SERIAL_STUB_DIR=$run/serial
+export CUPS_SERVER=$run/cups/cups.sock
 
+# Os nomes servem também de filas do CUPS, que não aceitam espaços.
 [ -f "$WINSPOOL_PRINTERS" ] || cat > "$WINSPOOL_PRINTERS" <<PRINTERS
-Microsoft Print to PDF|PORTPROMPT:|Microsoft Print To PDF|0|0|0
-EPSON TM-T20|USB001|EPSON TM-T20 ReceiptE4|0|0|0
-HP LaserJet|IP_127.0.0.1|HP Universal|0|0x10|1
+Microsoft_Print_to_PDF|PORTPROMPT:|Microsoft Print To PDF|0|0|0
+EPSON_TM-T20|USB001|EPSON TM-T20 ReceiptE4|0|0|0
+HP_LaserJet|IP_127.0.0.1|HP Universal|0|0x10|1
 PRINTERS
 
 # As portas série dos substitutos não aparecem na descoberta: o perfil novo já as traz.
@@ -33,6 +37,8 @@ dotnet build -v q "$root/006_RallanexDevicesApp"
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null' EXIT
 "$root/stubs/serial/start.sh" 1.250 &
+pids+=($!)
+"$root/stubs/cups/start.sh" "$run/cups" "$WINSPOOL_PRINTERS" "$run/impressos" &
 pids+=($!)
 dotnet "$root/stubs/rallanex/bin/Debug/net10.0/RallanexStandIn.dll" --port "$port" \
     --code "123456=Caixa 1|Loja Centro|Empresa Lda" \

@@ -80,6 +80,19 @@ public class WindowsSpoolerTests
         Assert.Equal(PrintResult.Failed(code), result);
     }
 
+    // O PrintDocument corre sobre o libgdiplus e o CUPS, sem nenhuma fila: o desenho chega ao fim e
+    // só a impressora falta.
+    [Theory]
+    [InlineData(false, "Caixa", "BAD_DOCUMENT")]
+    [InlineData(true, "Fantasma", "PRINTER_NOT_FOUND")]
+    public async Task A_document_that_cannot_be_printed_says_why(bool isPdf, string printer, string code)
+    {
+        byte[] content = isPdf ? TestPage.A4(null, "Empresa · Loja", "PC-01", printer, "1.0.0") : "não é um PDF"u8.ToArray();
+        var job = new PrintJob(printer, DeviceFunction.A4, PrintFormat.Pdf, content, 1, "teste");
+
+        Assert.Equal(PrintResult.Failed(code), await new WindowsDocumentPrinter().PrintAsync(job));
+    }
+
     [Theory]
     [InlineData(0x90u, 0u, "OUT_OF_PAPER")]
     [InlineData(0x18u, 0u, "OUT_OF_PAPER")]
