@@ -100,7 +100,7 @@ public sealed class AgentRuntime
 
     public async Task<CommandResponse> OpenDrawerAsync()
     {
-        // Must match the CashDrawer rule in Capabilities(), so a drawer the agent reports is one
+        // Must match the Drawer rule in Capabilities(), so a drawer the agent reports is one
         // it will try to kick and vice versa.
         if (string.IsNullOrEmpty(Profile.TillRollPrinter) || !Profile.DrawerOpensByTillRollPrinter)
         {

@@ -156,7 +156,6 @@ public sealed class AgentListener : IAsyncDisposable
             : printed;
     }
 
-
     private Task<CommandResponse> ShowAsync(DisplayRequest display) =>
         runtime.ShowOnDisplayAsync(display.FirstLine, display.SecondLine);
 
