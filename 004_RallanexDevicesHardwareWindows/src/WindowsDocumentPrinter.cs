@@ -115,8 +115,8 @@ public sealed class WindowsDocumentPrinter : IDocumentPrinter
                 }
 
                 using SKData data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-                using MemoryStream stream = new(data.ToArray());
-                pages.Add(new Bitmap(stream));
+                // O Bitmap lê a stream enquanto vive, por isso ela fica aberta e vai com ele.
+                pages.Add(new Bitmap(new MemoryStream(data.ToArray())));
             }
         }
         return pages;
