@@ -32,7 +32,8 @@ public sealed class RallanexClient : IDisposable
     /// wrongly keyed code is the most likely thing a technician does.
     ///
     /// The transport's <c>TaskCanceledException</c> is caught deliberately. <see cref="HttpClient.Timeout"/>
-    /// cancels the request; it surfaces as <c>NET-000</c> ("could not be reached").
+    /// cancels the request; it surfaces as <c>NET-000</c> ("could not be reached"), and so does a success
+    /// status whose body is not JSON, such as a proxy's page.
     /// </summary>
     public async Task<PairingOutcome> ClaimAsync(string code, string machineName, string systemDescription,
         string agentVersion, CancellationToken cancellationToken = default)
@@ -65,7 +66,7 @@ public sealed class RallanexClient : IDisposable
             // a bare 502 becomes "HTTP-502", so the caller always gets a non-null error code.
             return PairingOutcome.Refused(refusal?.Code ?? $"HTTP-{(int)response.StatusCode}");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
             return PairingOutcome.Refused("NET-000");
         }
@@ -104,8 +105,9 @@ public sealed class RallanexClient : IDisposable
             // with a success status, so only Paired set to true keeps the device paired.
             return reply?.Paired == true ? HeartbeatOutcome.Alive : HeartbeatOutcome.NoLongerPaired;
         }
-        // Same shape as ClaimAsync: HttpClient.Timeout cancels the request.
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        // Same shape as ClaimAsync: HttpClient.Timeout cancels the request, and a body that is not
+        // JSON did not come from Rallanex.
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
             return HeartbeatOutcome.Unreachable;
         }
