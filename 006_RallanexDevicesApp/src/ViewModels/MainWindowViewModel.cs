@@ -751,6 +751,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(MainFootnote));
         OnPropertyChanged(nameof(AvailablePrinters));
         OnPropertyChanged(nameof(AvailableSerialPorts));
+        OnPropertyChanged(nameof(DisplayIntro));
         OnPropertyChanged(nameof(InstalledPrintersNote));
         OnPropertyChanged(nameof(ScaleIntro));
         OnPropertyChanged(nameof(ActivitySummary));
@@ -796,6 +797,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     partial void OnSelectedSerialPortChanged(string? value)
     {
+        OnPropertyChanged(nameof(ScaleIntro));
         OnPropertyChanged(nameof(CanListenToScale));
         ListenToScaleCommand.NotifyCanExecuteChanged();
     }
