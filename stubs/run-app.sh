@@ -32,7 +32,7 @@ fi
 
 make -s -C "$root/stubs/winspool"
 dotnet build -v q "$root/stubs/rallanex"
-dotnet build -v q "$root/006_RallanexDevicesApp"
+dotnet build -v q "$root/src/Rallanex.Devices.App"
 
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null' EXIT
@@ -46,5 +46,5 @@ dotnet "$root/stubs/rallanex/bin/Debug/net10.0/RallanexStandIn.dll" --port "$por
     --code "111111=Caixa 2|Loja Norte|Empresa Lda" > "$run/rallanex.log" &
 pids+=($!)
 
-app=(dotnet run --no-build --project "$root/006_RallanexDevicesApp" -- --rallanex "http://127.0.0.1:$port" "$@")
+app=(dotnet run --no-build --project "$root/src/Rallanex.Devices.App" -- --rallanex "http://127.0.0.1:$port" "$@")
 if [ -n "${DISPLAY:-}" ]; then "${app[@]}"; else xvfb-run -a "${app[@]}"; fi

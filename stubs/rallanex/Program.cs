@@ -1,5 +1,5 @@
 // Faz as vezes do servidor Rallanex: responde às duas chamadas do RallanexClient
-// (001_RallanexDevicesAgent), POST api/v1/public/pairing e POST api/v1/devices/heartbeat, em JSON
+// (src/Rallanex.Devices.Agent), POST api/v1/public/pairing e POST api/v1/devices/heartbeat, em JSON
 // camelCase. Estado só em memória: ao reiniciar esquece todas as máquinas.
 using System.Net;
 using System.Security.Cryptography;
