@@ -38,8 +38,8 @@ public sealed class AgentRuntime
     /// The entry assembly's informational version without build metadata, or 0.0.0.
     /// </summary>
     public string AgentVersion =>
-        System.Reflection.Assembly.GetEntryAssembly()?
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?
+        Assembly.GetEntryAssembly()?
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
             .InformationalVersion.Split('+')[0] ?? "0.0.0";
 
     public AgentCapabilities Capabilities() => new(

@@ -534,11 +534,11 @@ public sealed class LocalAgentState : IAgentState, IDisposable
     /// Versão informativa do executável, sem o sufixo de build (+sha).
     /// </summary>
     private static string Version =>
-        System.Reflection.Assembly.GetEntryAssembly()
-            ?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        Assembly.GetEntryAssembly()
+            ?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion
             ?.Split('+')[0]
-        ?? System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3)
+        ?? Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3)
         ?? "0.0.0";
 
     private static string SystemDescription => System.Runtime.InteropServices.RuntimeInformation.OSDescription;

@@ -83,17 +83,13 @@ public sealed class WindowsDeviceDiscovery : IDeviceDiscovery
 
     public Task<IReadOnlyList<DiscoveredSerialPort>> FindSerialPortsAsync(CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<DiscoveredSerialPort>>(() =>
-        {
-            IReadOnlyList<DiscoveredSerialPort> ports =
-            [
-                .. SerialPort.GetPortNames()
-                    .Distinct(StringComparer.OrdinalIgnoreCase)
-                    .OrderBy(static port => port, StringComparer.OrdinalIgnoreCase)
-                    // Nome nativo, sem descrição.
-                    .Select(static port => new DiscoveredSerialPort(port, null))
-            ];
-            return ports;
-        }, cancellationToken);
+        [
+            .. SerialPort.GetPortNames()
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .OrderBy(static port => port, StringComparer.OrdinalIgnoreCase)
+                // Nome nativo, sem descrição.
+                .Select(static port => new DiscoveredSerialPort(port, null))
+        ], cancellationToken);
 
     /// <summary>
     /// Estado físico pelo bit de status do spooler. Ordem de severidade importa:

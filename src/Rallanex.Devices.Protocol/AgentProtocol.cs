@@ -9,7 +9,7 @@ public static class AgentProtocol
     /// Loopback only, so the agent is reached from the same machine; the port is fixed and must
     /// match the port the agent listens on.
     /// </summary>
-    public static string BaseAddress => $"http://127.0.0.1:{47811}";
+    public static string BaseAddress => "http://127.0.0.1:47811";
 }
 
 /// <summary>

@@ -100,12 +100,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         get
         {
-            var cards = new List<DeviceCardView>();
             // Each read builds new DeviceCardView objects from the current snapshot. The same
             // applies to CardFor, so a binding only sees new values after a property change is
             // raised for it.
-            cards.AddRange(Snapshot.Devices.Select(card => new DeviceCardView(card)));
-            return cards;
+            return [.. Snapshot.Devices.Select(card => new DeviceCardView(card))];
         }
     }
 
@@ -147,10 +145,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             // «Nenhuma» is always the first entry, even when nothing was discovered. This gives
             // SyncPrinterPicker a choice to fall back to.
-            var printers = new List<PrinterChoice> { PrinterChoice.None };
-            printers.AddRange(Snapshot.Discovered.Printers.Select(printer => new PrinterChoice(printer)));
-
-            return printers;
+            return [PrinterChoice.None, .. Snapshot.Discovered.Printers.Select(printer => new PrinterChoice(printer))];
         }
     }
 
@@ -185,16 +180,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     // ----------------------------------------------- as portas série
 
     // é o que se ligou ao cabo: a balança, o visor
-    public IReadOnlyList<string> AvailableSerialPorts
-    {
-        get
-        {
-            var ports = new List<string>();
-            ports.AddRange(Snapshot.Discovered.SerialPorts.Select(port => port.PortName));
-
-            return ports;
-        }
-    }
+    public IReadOnlyList<string> AvailableSerialPorts => [.. Snapshot.Discovered.SerialPorts.Select(port => port.PortName)];
 
     public string DisplayIntro => AvailableSerialPorts.Count == 0
         ? "Não há nenhuma porta série nesta máquina. Ligue o visor e carregue em «Procurar outra vez» no ecrã principal."
@@ -318,7 +304,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _ => string.Empty,
     };
 
-    public string FooterSummary => $"Versão {Snapshot.Version} · {"Windows"} · esta máquina";
+    public string FooterSummary => $"Versão {Snapshot.Version} · Windows · esta máquina";
 
     /// <summary>
     /// The date uses the pt-AO culture. The count is the number of lines currently in Activity, not
