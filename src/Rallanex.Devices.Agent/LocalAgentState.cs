@@ -325,7 +325,7 @@ public sealed class LocalAgentState : IAgentState, IDisposable
         {
             // The activity list is copied again here, so the pairing change and the log entries
             // recorded just before it reach listeners together.
-            snapshot = snapshot with { Pairing = pairing, Activity = SnapshotUnlocked() };
+            snapshot = snapshot with { Pairing = pairing, Activity = ActivitySnapshotUnlocked() };
             result = snapshot;
         }
 
@@ -360,7 +360,7 @@ public sealed class LocalAgentState : IAgentState, IDisposable
                 SerialCard(DeviceFunction.CustomerDisplay, serialPorts, "Visor de duas linhas", profile?.DisplayPort),
                 SerialCard(DeviceFunction.Scale, serialPorts, "Balança", profile?.ScalePort, profile?.ScaleBrand),
             ],
-            Snapshot(),
+            ActivitySnapshot(),
             Version)
         {
             Discovered = new DiscoveredDevices(printers, serialPorts),
@@ -491,18 +491,18 @@ public sealed class LocalAgentState : IAgentState, IDisposable
         using (gate.EnterScope())
         {
             activity.Insert(0, new ActivityEntry(DateTime.Now, source, message, isError));
-            snapshot = snapshot with { Activity = SnapshotUnlocked() };
+            snapshot = snapshot with { Activity = ActivitySnapshotUnlocked() };
             result = snapshot;
         }
 
         Changed?.Invoke(this, result);
     }
 
-    private IReadOnlyList<ActivityEntry> Snapshot()
+    private IReadOnlyList<ActivityEntry> ActivitySnapshot()
     {
         using (gate.EnterScope())
         {
-            return SnapshotUnlocked();
+            return ActivitySnapshotUnlocked();
         }
     }
 
@@ -510,7 +510,7 @@ public sealed class LocalAgentState : IAgentState, IDisposable
     /// The caller must already hold the lock. It copies the list so the snapshot does not change
     /// when entries are added later.
     /// </summary>
-    private IReadOnlyList<ActivityEntry> SnapshotUnlocked()
+    private IReadOnlyList<ActivityEntry> ActivitySnapshotUnlocked()
     {
         return [.. activity];
     }

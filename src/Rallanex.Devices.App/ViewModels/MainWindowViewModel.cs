@@ -678,10 +678,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         // a página que o pedido do dono mostrou sai sozinha quando o
         // estado já não está no emparelhamento
-        var wants = RequestedPage is AppPage.Welcome or AppPage.PairingCode
+        var pairingPageDone = RequestedPage is AppPage.Welcome or AppPage.PairingCode
             && next.Pairing.Stage is not (PairingStage.Unpaired or PairingStage.AwaitingServer);
 
-        if (wants)
+        if (pairingPageDone)
         {
             RequestedPage = null;
         }
