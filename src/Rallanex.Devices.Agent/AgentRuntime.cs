@@ -128,7 +128,7 @@ public sealed class AgentRuntime
             : CommandResponse.Failed(result.ErrorCode ?? "DRAWER_FAILED");
     }
 
-    // ---- Balança and display ----------------------------------------------
+    // ---- Balança e visor ---------------------------------------------------
 
     public async Task<WeightResponse> ReadWeightAsync()
     {

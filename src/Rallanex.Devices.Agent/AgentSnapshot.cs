@@ -3,8 +3,8 @@ using Rallanex.Devices.Hardware;
 namespace Rallanex.Devices.Agent;
 
 /// <summary>
-/// Estado do agente nativo — único por instalação (01-agent.md: opera sempre para a
-/// única Station daquela instalação).
+/// Estado do agente nativo — único por instalação: opera sempre para a única Station
+/// daquela instalação.
 ///
 /// IMUTÁVEL, por desenho: o motor publica um snapshot novo a cada transição e nunca
 /// expõe estado mutável. Quem consome (UI, endpoints) não tem como divergir do motor.
@@ -17,7 +17,7 @@ public sealed record AgentSnapshot(
     string Version)
 {
     /// <summary>O que o hardware atualmente conectado oferece de verdade — a base do
-    /// escopo de pareamento (gslug 2287). Monta o handshake com a capacidade real;
+    /// escopo de pareamento. Monta o handshake com a capacidade real;
     /// o parque cadastrado vira alvo de reconciliação, não pré‑condição de ativação.</summary>
     public DiscoveredDevices Discovered { get; init; } = DiscoveredDevices.None;
 
@@ -32,8 +32,8 @@ public sealed record AgentSnapshot(
     /// <summary>Falha pendente que mantém o ícone da bandeja em erro; null quando não há.</summary>
     public string? PendingFailure { get; init; }
 
-    /// <summary>Saúde resumida para o ícone da bandeja (01-agent.md §Ícone de status:
-    /// verde / amarelo / erro / não pareado). Derivada — nunca armazenada, para não
+    /// <summary>Saúde resumida para o ícone da bandeja (ok / avaria / não pareado).
+    /// Derivada — nunca armazenada, para não
     /// haver como o ícone e o estado divergirem.</summary>
     public TrayStatus Tray => Pairing.Stage is not PairingStage.Paired
         ? TrayStatus.Unpaired
@@ -41,8 +41,6 @@ public sealed record AgentSnapshot(
             ? TrayStatus.Ok
             : TrayStatus.Faulted;
 
-    /// <summary>O card de uma função; null se o marketplace não declarou essa função no
-    /// parque pareado — 01-agent.md §Separação de responsabilidades / §II "só o que a
-    /// loja declarou".</summary>
+    /// <summary>O card de uma função; null se o snapshot não tem card para ela.</summary>
     public DeviceCard Device(DeviceFunction function) => Devices.FirstOrDefault(device => device.Function == function);
 }

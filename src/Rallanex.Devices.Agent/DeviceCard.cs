@@ -2,11 +2,11 @@ using Rallanex.Devices.Hardware;
 
 namespace Rallanex.Devices.Agent;
 
-/// <param name="DeviceName">O nome físico do aparelho — o que o SDK da impressora devolve
-/// (11.3); nulo antes da validação, e a UI segue mostrando só a função.</param>
-/// <param name="ErrorCode">Chain code legível pelo técnico (ex.: <c>ODP-DRV-FW-VERSION</c>).
-/// Null quando não aplicável — todo estado exceto Faulted com mismatch de firmware ou
-/// driver ausente.</param>
+/// <param name="DeviceName">O nome do aparelho — a impressora do spooler, ou o que está na
+/// porta série; nulo quando nada foi encontrado nem escolhido, e a UI segue mostrando só a
+/// função.</param>
+/// <param name="ErrorCode">Código legível pelo técnico (ex.: <c>OUT_OF_PAPER</c>,
+/// <c>PORT_MISSING</c>). Null quando não há queixa do aparelho.</param>
 public sealed record DeviceCard(
     DeviceFunction Function,
     string? DeviceName,

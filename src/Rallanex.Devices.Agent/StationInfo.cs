@@ -1,7 +1,7 @@
 namespace Rallanex.Devices.Agent;
 
-/// <summary>A loja pareada, como o técnico a reconhece na tela (1.1 — exibe loja/local).
-/// Vem do manifesto validado, não de digitação do técnico.</summary>
+/// <summary>A loja pareada, como o técnico a reconhece na tela (exibe loja/local).
+/// Vem da resposta do servidor, não de digitação do técnico.</summary>
 public sealed record StationInfo(
     string Name,
     string CompanyName,

@@ -26,14 +26,14 @@ public class App : Avalonia.Application
     /// <summary>De quanto em quanto tempo se pergunta se há versão nova.</summary>
     private static readonly TimeSpan UpdateInterval = TimeSpan.FromHours(24);
 
-    /// <summary>Símbolo da balança que a configuração guarda.</summary>
+    /// <summary>As definições da balança que o perfil guarda.</summary>
     private SerialScaleSettings? ScaleSettings()
     {
         string? port = profile!.ScalePort;
         return port is null ? null : new(port, profile.ScaleBaudRate, profile.ScaleBrand);
     }
 
-    /// <summary>Símbolo do visor que a configuração guarda.</summary>
+    /// <summary>As definições do visor que o perfil guarda.</summary>
     private SerialDisplaySettings? DisplaySettings()
     {
         string? port = profile!.DisplayPort;

@@ -204,7 +204,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private int selectedDisplayBaudRate = 9600;
 
-    // Os nomes vêm do descodificador — aqui nunca se escreve um comando.
+    // Os nomes vêm de DisplayProtocols — aqui nunca se escreve um comando.
     public IReadOnlyList<string> DisplayProtocolNames { get; } = DisplayProtocols.Names;
 
     [ObservableProperty]
