@@ -32,9 +32,8 @@ public sealed record AgentSnapshot(
     /// <summary>Falha pendente que mantém o ícone da bandeja em erro; null quando não há.</summary>
     public string? PendingFailure { get; init; }
 
-    /// <summary>Saúde resumida para o ícone da bandeja (ok / avaria / não pareado).
-    /// Derivada — nunca armazenada, para não
-    /// haver como o ícone e o estado divergirem.</summary>
+    /// <summary>Saúde resumida para o ícone da bandeja (ok / avaria / não pareado). Derivada —
+    /// nunca armazenada, para não haver como o ícone e o estado divergirem.</summary>
     public TrayStatus Tray => Pairing.Stage is not PairingStage.Paired
         ? TrayStatus.Unpaired
         : PendingFailure is null && !Devices.Any(device => device.Status == DeviceStatus.Faulted)
